@@ -1,0 +1,61 @@
+using MelveVo.Plugin.Referral.ProductRewards.Data;
+using MelveVo.Plugin.Referral.ProductRewards.Logger;
+using Nop.Core.Domain.Tasks;
+using Nop.Core.Infrastructure;
+using Nop.Core.Plugins;
+using Nop.Services.Configuration;
+using Nop.Services.Plugins;
+using Nop.Services.Tasks;
+
+namespace MelveVo.Plugin.Referral.ProductRewards
+{
+    public  class UpdateStartUpTask: IStartupTask
+    {
+        public void Execute()
+        {
+            //only installed
+            var productreviewsPlugin = EngineContext.Current.Resolve<IPluginFinder>().GetPluginDescriptorBySystemName(PluginLog.SystemName, LoadPluginsMode.InstalledOnly);
+            if (productreviewsPlugin == null || !productreviewsPlugin.Installed)
+                return;
+
+            var settingService = EngineContext.Current.Resolve<ISettingService>();
+            var productRewardsObjectContext = EngineContext.Current.Resolve<ProductRewardsObjectContext>();
+
+            var productRewardsSettings = EngineContext.Current.Resolve<ProductRewardsSettings>();
+            //do not inject settings via constructor because they are loaded for each request (performance hit)
+            if (productRewardsSettings.Version < 200)
+            {
+                productRewardsSettings.Version = 200;
+                settingService.SaveSetting(productRewardsSettings);
+
+                //update installation script
+                productRewardsObjectContext.UpdateInstallationScript(productRewardsSettings.Version);
+
+                //delete old task
+                var shceduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
+
+                var task = shceduleTaskService.GetTaskByType("MelveVo.Plugin.Referral.ProductRewards.Tasks.ProductRewardsTaskService, MelveVo.Plugin.Referral.ProductRewards");
+                if (task != null)
+                    shceduleTaskService.DeleteTask(task);
+                    
+                //insert task
+                //product rewards
+                task = shceduleTaskService.GetTaskByType("MelveVo.Plugin.Referral.ProductRewards.Tasks.VoidProductRewardItemService, MelveVo.Plugin.Referral.ProductRewards");
+                if (task == null)
+                {
+                    task = new ScheduleTask
+                    {
+                        Name = "Void product reward items",
+                        Seconds = 43200, //12 hours
+                        Type = "MelveVo.Plugin.Referral.ProductRewards.Tasks.VoidProductRewardItemService, MelveVo.Plugin.Referral.ProductRewards",
+                        Enabled = true,
+                        StopOnError = false,
+                    };
+                    shceduleTaskService.InsertTask(task);
+                }
+            }
+        }
+
+        public int Order => 100;
+    }
+}
