@@ -9,6 +9,7 @@ using Nop.Core.Domain.Stores;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Web.Framework.Components;
+using Nop.Web.Framework.Infrastructure;
 using System;
 using System.Threading.Tasks;
 

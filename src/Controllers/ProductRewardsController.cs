@@ -23,7 +23,6 @@ using Nop.Web.Framework;
 using Nop.Web.Framework.Controllers;
 using Nop.Web.Framework.Mvc.Filters;
 using Nop.Web.Models.Customer;
-using Nop.Web.Models.Media;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -10,13 +10,10 @@ using Nop.Core.Infrastructure;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
 using Nop.Services.Customers;
-using Nop.Services.Gdpr;
 using Nop.Services.Helpers;
 using Nop.Services.Localization;
 using Nop.Services.Messages;
 using Nop.Services.Stores;
-using Nop.Services.Vendors;
-using Nop.Core.Html;
 using Nop.Services.Seo;
 
 namespace MelveVo.Plugin.Referral.ProductRewards.Services;
