@@ -281,7 +281,7 @@ public class ProductRewardsSettingsController : BasePluginController
 
 		_zendaTraLogger.ClearLogFile();
 
-		return RedirectToAction("", "", new { pluginFriendlyName = "" });
+		return RedirectToAction("Configure", "ProductRewardsSettings", new { pluginFriendlyName = "" });
 	}
 
 	public async Task<IActionResult> GetLogFile()
