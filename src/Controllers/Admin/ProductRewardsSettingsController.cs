@@ -113,7 +113,7 @@ public class ProductRewardsSettingsController : BasePluginController
 		foreach (var item in await GetWidgetZonesAsync())
 			model.AvailableWidgetZones.Add(item);
 
-		model.AvailableDiscounts.Add(new SelectListItem { Text = "Skip discount", Value = "option1" });
+		model.AvailableDiscounts.Add(new SelectListItem { Text = "Skip discount", Value = "0" });
 		foreach (var discount in await discountService.GetAllDiscountsAsync(showHidden: true))
 			model.AvailableDiscounts.Add(new SelectListItem { Text = discount.Name, Value = discount.Id.ToString() });
 
