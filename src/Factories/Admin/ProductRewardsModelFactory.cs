@@ -175,11 +175,12 @@ public class ProductRewardsModelFactory : IProductRewardsModelFactory {
         if (searchModel.EntityGroup.Equals("Product", StringComparison.InvariantCultureIgnoreCase)) {
             num = searchModel.EntityId;
         }
+        int customerId = searchModel.EntityGroup.Equals("Customer", StringComparison.InvariantCultureIgnoreCase) ? searchModel.EntityId : 0;
         IProductRewardsService productRewardsService = _productRewardsService;
         int productId = num;
         int pageIndex = searchModel.Page - 1;
         int pageSize = searchModel.PageSize;
-        IPagedList<ProductReward> productRewards = await productRewardsService.GetAllProductRewardsAsync(null, null, productId, null, 0, pageIndex, pageSize);
+        IPagedList<ProductReward> productRewards = await productRewardsService.GetAllProductRewardsAsync(null, null, customerId, null, productId, pageIndex, pageSize);
         ProductRewardListModel productRewardListModel = await new ProductRewardListModel().PrepareToGridAsync(searchModel, productRewards, () => productRewards.SelectAwait(async (ProductReward x) => await PrepareProductRewardModelAsync(x)));
         return productRewardListModel;
     }
