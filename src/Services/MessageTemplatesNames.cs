@@ -44,14 +44,14 @@ public static class MessageTemplateReferralMessage
         /// </summary>
         public static string SystemName => "MelveVo.Referral.MessageTemplate.ReferralMessage";
         
-        public static string Subject  => "Your friend <b>%Product.ReferringLastName%</b> has referred you.";
+        public static string Subject  => "Your friend <b>%Customer.FullName%</b> has referred you.";
 
         public static string Body => @"
 <div>Hi,</div><br />
-<p> <strong>%Product.ReferringFirstName%   %Product.ReferringLastName%(%Product.ReferringEmail%)</strong> has recommended <strong>%Product.ProductName%</strong> and would like you to know about  <strong> %Store.Name%.</strong></p></br>
-<p>%Product.SolicitationMessage%</p></br>
+<p> <strong>%Customer.FullName% (%ReferralMail%)</strong> has recommended <strong>%Product.Name%</strong> and would like you to know about  <strong> %Store.Name%.</strong></p></br>
+<p>%CustomerPersonalMessage%</p></br>
 <p>Simply click the link below to see this unique product and get a <strong>%Product.Discount% discount</strong> code to apply on your next purchase.</p></br>
-<p><a href='%Product.ProductLink%'>%Product.ProductLink%</a></p></br>
+<p><a href='%Referral.QuickBuyUrl%'>%Referral.QuickBuyUrl%</a></p></br>
 <p>Thank you</p>";
     }
 }
