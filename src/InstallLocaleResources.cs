@@ -55,7 +55,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards
             ["Dlg.Loyalty.isNotRegistered"] = "The plug-in is not registered.",
             ["MelveVo.Plugin.Referral.ProductRewards.PluginIsExpired"] = "is expired.",
             ["MelveVo.Plugin.Referral.ProductRewards.PluginIsNotRegisted"] = "is not registered.",
-            ["MelveVo.Plugin.Referral.ProductRewards.Products.EmailAFriend.FriendEmail.Required"] = "Enter your friend's e-mail.",
+            ["MelveVo.Plugin.Referral.ProductRewards.Products.EmailAFriend.FriendEmail.Required"] = "Enter the e-mail of a friend.",
             ["MelveVo.Plugin.Referral.ProductRewards.Products.EmailAFriend.YourEmailAddress.Required"] = "Enter your e-mail.",
             ["Plugin.MelveVo.Referral.ProductRewards.Order.CancelledRewardPoints.Message"] = "Points of referral {0} taken back",
             ["Plugin.MelveVo.Referral.ProductRewards.Order.RewardPoints.Message"] = "Points earned by referral {0}",
