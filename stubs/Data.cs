@@ -196,8 +196,7 @@ namespace Nop.Data.Migrations
 {
     public enum MigrationProcessType
     {
-        Installation,
-        Update
+        Installation
     }
 
     public class NopMigrationAttribute : MigrationAttribute

@@ -374,9 +374,6 @@ namespace Nop.Web.Areas.Admin.Models.Common
 {
     public enum SystemWarningLevel
     {
-        Pass,
-        Warning,
-        Fail,
         CopyrightRemovalKey
     }
 
