@@ -92,7 +92,8 @@ public class AdminTests(HostFixture fixture)
 
             await admin.PostAsync(Configure, Form(("Enabled", false), ("Points", 9), ("Points_OverrideForStore", true), ("TimeExpiredForCookiePopUpPage", 3)));
 
-            Assert.Equal((9, true), ((await SettingsAsync(store.Id)).Points, (await SettingsAsync(store.Id)).Enabled));
+            var storeSettings = await SettingsAsync(store.Id);
+            Assert.Equal((9, true), (storeSettings.Points, storeSettings.Enabled));
             Assert.Equal(0, (await SettingsAsync()).Points);
             Assert.Single(await fixture.WhereAsync<Setting>(setting => setting.StoreId == store.Id));
         }

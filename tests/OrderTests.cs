@@ -32,7 +32,9 @@ public class OrderTests(HostFixture fixture)
 
         await PublishAsync(new OrderPaidEvent(order));
 
-        Assert.Equal((ProductRewardStatus.Paid, order.Id), ((await ReloadAsync(reward)).ProductRewardStatus, (await ReloadAsync(reward)).OrderId));
+        var rewardNow = await ReloadAsync(reward);
+
+        Assert.Equal((ProductRewardStatus.Paid, order.Id), (rewardNow.ProductRewardStatus, rewardNow.OrderId));
         await fixture.UseSettingsAsync();
     }
 
@@ -53,13 +55,15 @@ public class OrderTests(HostFixture fixture)
 
         await fixture.UseSettingsAsync(settings => { settings.Points = 10; settings.FriendsRequiredPurchase = true; settings.ReferringRequiredPurchase = true; });
         await PublishAsync(new OrderPaidEvent(order));
-        Assert.Equal((ProductRewardStatus.Cancelled, order.Id), ((await ReloadAsync(forTeapot)).ProductRewardStatus, (await ReloadAsync(forTeapot)).OrderId));
+        var forTeapotNow = await ReloadAsync(forTeapot);
+        Assert.Equal((ProductRewardStatus.Cancelled, order.Id), (forTeapotNow.ProductRewardStatus, forTeapotNow.OrderId));
         Assert.Equal(ProductRewardStatus.Sent, (await ReloadAsync(forKettle)).ProductRewardStatus);
 
         await fixture.OrderAsync(referrer.Id, referrer.Email, OrderStatus.Complete, 2);
         var kettleOrder = await fixture.OrderAsync(CustomerId, friend, OrderStatus.Processing, 2);
         await PublishAsync(new OrderPaidEvent(kettleOrder));
-        Assert.Equal((ProductRewardStatus.Paid, kettleOrder.Id), ((await ReloadAsync(forKettle)).ProductRewardStatus, (await ReloadAsync(forKettle)).OrderId));
+        var forKettleNow = await ReloadAsync(forKettle);
+        Assert.Equal((ProductRewardStatus.Paid, kettleOrder.Id), (forKettleNow.ProductRewardStatus, forKettleNow.OrderId));
         await fixture.UseSettingsAsync();
     }
 
@@ -78,7 +82,9 @@ public class OrderTests(HostFixture fixture)
         order.OrderStatus = OrderStatus.Cancelled;
         await PublishAsync(new OrderStatusChangedEvent(order, OrderStatus.Complete));
 
-        Assert.Equal((ProductRewardStatus.Cancelled, 0), ((await ReloadAsync(calculated)).ProductRewardStatus, (await ReloadAsync(calculated)).Points));
+        var calculatedNow = await ReloadAsync(calculated);
+
+        Assert.Equal((ProductRewardStatus.Cancelled, 0), (calculatedNow.ProductRewardStatus, calculatedNow.Points));
         Assert.Equal(ProductRewardStatus.Cancelled, (await ReloadAsync(paid)).ProductRewardStatus);
         var history = Assert.Single(await fixture.WhereAsync<RewardPointsHistory>(h => h.CustomerId == referrer.Id));
         Assert.Equal((-10, -10, $"Points of referral {calculated.Id} taken back"), (history.Points, history.PointsBalance, history.Message));
@@ -101,7 +107,9 @@ public class OrderTests(HostFixture fixture)
 
         await fixture.Run(sp => ActivatorUtilities.CreateInstance<ProductRewardsEngineTask>(sp).ExecuteAsync());
 
-        Assert.Equal((ProductRewardStatus.Calculated, 15), ((await ReloadAsync(earned)).ProductRewardStatus, (await ReloadAsync(earned)).Points));
+        var earnedNow = await ReloadAsync(earned);
+
+        Assert.Equal((ProductRewardStatus.Calculated, 15), (earnedNow.ProductRewardStatus, earnedNow.Points));
         Assert.Equal(ProductRewardStatus.Cancelled, (await ReloadAsync(lost)).ProductRewardStatus);
         Assert.Equal(ProductRewardStatus.Paid, (await ReloadAsync(waiting)).ProductRewardStatus);
         var history = Assert.Single(await fixture.WhereAsync<RewardPointsHistory>(h => h.CustomerId == referrer.Id));
