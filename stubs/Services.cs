@@ -75,9 +75,16 @@ namespace Nop.Core
 
         public async Task<Language> GetWorkingLanguageAsync()
         {
+            var items = _httpContextAccessor.HttpContext?.Items;
+            if (items?[nameof(Language)] is Language working)
+                return working;
+
             var customer = await GetCurrentCustomerAsync();
             var languages = await _languageRepository.Table.Where(language => language.Published).OrderBy(language => language.Id).ToListAsync();
-            return languages.FirstOrDefault(language => language.Id == customer.LanguageId) ?? languages.FirstOrDefault();
+            working = languages.FirstOrDefault(language => language.Id == customer.LanguageId) ?? languages.FirstOrDefault();
+            if (items != null)
+                items[nameof(Language)] = working;
+            return working;
         }
     }
 
