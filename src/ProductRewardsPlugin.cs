@@ -387,7 +387,6 @@ public class ProductRewardsPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin, IAdm
         if (productRewardsSettings.Version < 200)
         {
             productRewardsSettings.Version = 200;
-            settingService.SaveSetting(productRewardsSettings);
 
             var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
             var scheduleTask = await scheduleTaskService.GetTaskByTypeAsync(global::b.a("\u394b\u99a2\ucb6c\u5c3a\u1cd3\ube07\uf639\u4843\ud750\uaac7\u876f", 59487));
@@ -410,6 +409,8 @@ public class ProductRewardsPlugin : BasePlugin, IMiscPlugin, IWidgetPlugin, IAdm
 
                 await scheduleTaskService.InsertTaskAsync(scheduleTask);
             }
+
+            settingService.SaveSetting(productRewardsSettings);
         }
     }
 

@@ -26,7 +26,6 @@ namespace MelveVo.Plugin.Referral.ProductRewards
             if (productRewardsSettings.Version < 200)
             {
                 productRewardsSettings.Version = 200;
-                settingService.SaveSetting(productRewardsSettings);
 
                 //update installation script
                 productRewardsObjectContext.UpdateInstallationScript(productRewardsSettings.Version);
@@ -53,6 +52,8 @@ namespace MelveVo.Plugin.Referral.ProductRewards
                     };
                     shceduleTaskService.InsertTask(task);
                 }
+
+                settingService.SaveSetting(productRewardsSettings);
             }
         }
 
