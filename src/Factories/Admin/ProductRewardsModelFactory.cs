@@ -126,8 +126,9 @@ public class ProductRewardsModelFactory : IProductRewardsModelFactory {
         var referrerId = 0;
         if (!string.IsNullOrWhiteSpace(searchModel.SearchReferrerEmail)) {
             var referrer = await _customerService.GetCustomerByEmailAsync(searchModel.SearchReferrerEmail);
-            if (referrer != null)
-                referrerId = referrer.Id;
+            if (referrer == null)
+                return new ProductRewardListModel { Data = Array.Empty<ProductRewardModel>(), Draw = searchModel.Draw };
+            referrerId = referrer.Id;
         }
         ProductRewardStatus? status = searchModel.SearchStatusId > 0 ? (ProductRewardStatus)searchModel.SearchStatusId : null;
         IPagedList<ProductReward> productRewards = await _productRewardsService.GetAllProductRewardsAsync(startDateValue, endDateValue, referrerId, searchModel.SearchReferralEmail, searchModel.SearchProductId, searchModel.Page - 1, searchModel.PageSize, searchModel.SearchStoreId, 0, status);
