@@ -199,6 +199,10 @@ public static class WorkflowMessageServiceExtensions
         var languageId = customer.LanguageId;
 
         var store = await storeService.GetStoreByIdAsync(productReward.StoreId);
+        if (store is null)
+        {
+            return;
+        }
 
         var emailAccountId = await localizationService.GetLocalizedAsync(messageTemplate, mt => mt.EmailAccountId, languageId);
 
