@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Html;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using System;
 using System.Text;
+using System.Web;
 using Nop.Core.Infrastructure;
 using Nop.Core.Plugins;
 using Nop.Services.Localization;
@@ -64,9 +65,9 @@ namespace MelveVo.Plugin.Referral.ProductRewards
                 return;
 
             var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
-            var resourceText = localizationService.GetResource("Plugins.MelveVo.ProductRewards.Title");
+            var resourceText = HttpUtility.JavaScriptStringEncode(localizationService.GetResource("Plugins.MelveVo.ProductRewards.Title"));
 
-            var url = $"Admin/ProductRewards/RelatedFor{model}/?{model}Id={productId}";
+            var url = $"/Admin/ProductRewards/RelatedFor{model}/?{model}Id={productId}";
 
             var hash = $"#{hashTabName}-rewards";
 
