@@ -11,11 +11,11 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
         /// </summary>
         public static string SystemName => "MelveVo.Referral.MessageTemplate.AddPoints";
         
-        public static string Subject  => "Your friend <b>%Product.ReferringLastName%</b> has joined.";
+        public static string Subject  => "Your friend <b>%Product.FriendFirstName% %Product.FriendLastName%</b> has joined.";
 
         public static string Body => @"
 <div>Hi,</div><br />
-<p>You have been awarded <strong>%Product.Points%</strong> Points for referring %Product.ReferringFirstName% %Product.ReferringLastName% to our %Store.Name%.</p><br />
+<p>You have been awarded <strong>%Product.Points%</strong> Points for referring %Product.FriendFirstName% %Product.FriendLastName% to our %Store.Name%.</p><br />
 <p>We know that you most likely won&rsquo;t believe this opportunity exists, but there it is, it’s real. If you are frugal with your point usage, as most are, you will have plenty to start using amazing discounts and offers. Our payout is quite fair and we are sure you are going to make a profit.</p><br />
 <div>%Store.Name%</div>";
     }
