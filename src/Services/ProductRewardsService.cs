@@ -61,17 +61,17 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
         /// <param name="pageSize">Page size</param>
         /// <param name="storeId">Store identifier; pass 0 to load all records</param>
         /// <param name="orderId">Order identifier; pass 0 to load all records</param>
-        /// <param name="prs">Product reward status; pass null to load all records</param>
+        /// <param name="productRewardStatus">Product reward status; pass null to load all records</param>
         /// <returns>
         /// A task that represents the asynchronous operation
         /// The task result contains the PagedList product rewards
         /// </returns>
         public virtual async Task<IPagedList<ProductReward>> GetAllProductRewardsAsync(DateTime? createdFromUtc = null,
             DateTime? createdToUtc = null, int customerId = 0, string referralEmail = null, int productId = 0, int pageIndex = 0,
-            int pageSize = int.MaxValue - 1, int storeId = 0, int orderId = 0, ProductRewardStatus? prs = null)
+            int pageSize = int.MaxValue - 1, int storeId = 0, int orderId = 0, ProductRewardStatus? productRewardStatus = null)
         {
             if (pageSize == int.MaxValue)
-                pageSize = 2147483646;
+                pageSize = int.MaxValue - 1;
 
             var productRewards = _productRewardsRepository.Table;
 
@@ -81,9 +81,9 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
                 productRewards = productRewards.Where(productReward => createdToUtc.Value >= productReward.CreatedOnUtc);
             if (customerId > 0)
                 productRewards = productRewards.Where(productReward => productReward.CustomerId == customerId);
-            if (prs.HasValue)
+            if (productRewardStatus.HasValue)
             {
-                var productRewardStatusId = (int)prs.Value;
+                var productRewardStatusId = (int)productRewardStatus.Value;
                 productRewards = productRewards.Where(productReward => productReward.ProductRewardStatusId == productRewardStatusId);
             }
             if (!string.IsNullOrEmpty(referralEmail))
@@ -101,9 +101,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
 
             productRewards = productRewards.OrderByDescending(productReward => productReward.Id);
 
-            var result = await productRewards.ToPagedListAsync(pageIndex, pageSize);
-
-            return result;
+            return await productRewards.ToPagedListAsync(pageIndex, pageSize);
         }
 
         /// <summary>
@@ -182,7 +180,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
             int pageIndex = 0, int pageSize = int.MaxValue - 1, int productId = 0, int storeId = 0)
         {
             if (pageSize == int.MaxValue)
-                pageSize = 2147483646;
+                pageSize = int.MaxValue - 1;
 
             var particularProducts = _particularProductsRepository.Table;
 
@@ -193,9 +191,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
 
             particularProducts = particularProducts.OrderByDescending(particularProduct => particularProduct.Id);
 
-            var result = await particularProducts.ToPagedListAsync(pageIndex, pageSize);
-
-            return result;
+            return await particularProducts.ToPagedListAsync(pageIndex, pageSize);
         }
 
         /// <summary>
@@ -265,7 +261,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
         /// </summary>
         public virtual async Task SyncAsync()
         {
-            var productRewards = await GetAllProductRewardsAsync(prs: ProductRewardStatus.Paid);
+            var productRewards = await GetAllProductRewardsAsync(productRewardStatus: ProductRewardStatus.Paid);
 
             await Log($"Paid rewards: {productRewards.Count}");
 
