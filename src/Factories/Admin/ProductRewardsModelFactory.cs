@@ -70,17 +70,17 @@ public class ProductRewardsModelFactory : IProductRewardsModelFactory {
         productRewardModel.StoreName = store != null ? store.Name : "";
         productRewardModel.CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(productReward.CreatedOnUtc, DateTimeKind.Utc);
         productRewardModel.ProductRewardStatus = await _localizationService.GetLocalizedEnumAsync(productReward.ProductRewardStatus);
-        var referred = await _customerService.GetCustomerByIdAsync(productReward.CustomerId);
-        if (referred == null) {
+        var referrer = await _customerService.GetCustomerByIdAsync(productReward.CustomerId);
+        if (referrer == null) {
             productRewardModel.ProductRewardStatus = await _localizationService.GetResourceAsync("Plugins.MelveVo.ProductRewards.Discarded");
             productRewardModel.Points = 0;
             productRewardModel.CustomerName = "";
-        } else if (string.IsNullOrWhiteSpace(referred.Email)) {
+        } else if (string.IsNullOrWhiteSpace(referrer.Email)) {
             productRewardModel.ProductRewardStatus = await _localizationService.GetResourceAsync("Plugins.MelveVo.ProductRewards.Discarded");
             productRewardModel.Points = 0;
             productRewardModel.CustomerName = "Not found";
         } else {
-            productRewardModel.CustomerName = referred.Email;
+            productRewardModel.CustomerName = referrer.Email;
         }
         var product = await _productService.GetProductByIdAsync(productReward.ProductId);
         productRewardModel.ProductName = product != null ? product.Name : "Not found";
@@ -132,8 +132,7 @@ public class ProductRewardsModelFactory : IProductRewardsModelFactory {
         }
         ProductRewardStatus? status = searchModel.SearchStatusId > 0 ? (ProductRewardStatus)searchModel.SearchStatusId : null;
         IPagedList<ProductReward> productRewards = await _productRewardsService.GetAllProductRewardsAsync(startDateValue, endDateValue, referrerId, searchModel.SearchReferralEmail, searchModel.SearchProductId, searchModel.Page - 1, searchModel.PageSize, searchModel.SearchStoreId, 0, status);
-        ProductRewardListModel productRewardListModel = await new ProductRewardListModel().PrepareToGridAsync(searchModel, productRewards, () => productRewards.SelectAwait(async (ProductReward x) => await PrepareProductRewardModelAsync(x)));
-        return productRewardListModel;
+        return await new ProductRewardListModel().PrepareToGridAsync(searchModel, productRewards, () => productRewards.SelectAwait(async (ProductReward x) => await PrepareProductRewardModelAsync(x)));
     }
 
     public virtual async Task<ParticularProductSearchModel> PrepareParticularProductSearchModelAsync(ParticularProductSearchModel searchModel) {
@@ -152,10 +151,9 @@ public class ProductRewardsModelFactory : IProductRewardsModelFactory {
         }
 
         var particularProducts = await _productRewardsService.GetAllParticularProductsAsync(searchModel.Page - 1, searchModel.PageSize, 0, searchModel.SearchStoreId);
-        var model = await new ParticularProductListModel().PrepareToGridAsync(searchModel, particularProducts, () => {
+        return await new ParticularProductListModel().PrepareToGridAsync(searchModel, particularProducts, () => {
                 return particularProducts.SelectAwait(async x => await PrepareParticularProductModelAsync(x));
             });
-        return model;
     }
 
     public virtual Task<TabContentSearchModel> PrepareTabContentSearchModelAsync(TabContentSearchModel searchModel) {
@@ -172,17 +170,12 @@ public class ProductRewardsModelFactory : IProductRewardsModelFactory {
         if (searchModel == null) {
             throw new ArgumentNullException(nameof(searchModel));
         }
-        int num = 0;
+        int productId = 0;
         if (searchModel.EntityGroup.Equals("Product", StringComparison.InvariantCultureIgnoreCase)) {
-            num = searchModel.EntityId;
+            productId = searchModel.EntityId;
         }
         int customerId = searchModel.EntityGroup.Equals("Customer", StringComparison.InvariantCultureIgnoreCase) ? searchModel.EntityId : 0;
-        IProductRewardsService productRewardsService = _productRewardsService;
-        int productId = num;
-        int pageIndex = searchModel.Page - 1;
-        int pageSize = searchModel.PageSize;
-        IPagedList<ProductReward> productRewards = await productRewardsService.GetAllProductRewardsAsync(null, null, customerId, null, productId, pageIndex, pageSize);
-        ProductRewardListModel productRewardListModel = await new ProductRewardListModel().PrepareToGridAsync(searchModel, productRewards, () => productRewards.SelectAwait(async (ProductReward x) => await PrepareProductRewardModelAsync(x)));
-        return productRewardListModel;
+        IPagedList<ProductReward> productRewards = await _productRewardsService.GetAllProductRewardsAsync(null, null, customerId, null, productId, searchModel.Page - 1, searchModel.PageSize);
+        return await new ProductRewardListModel().PrepareToGridAsync(searchModel, productRewards, () => productRewards.SelectAwait(async (ProductReward x) => await PrepareProductRewardModelAsync(x)));
     }
 }
