@@ -119,15 +119,15 @@ public class ProductRewardsSettingsController : BasePluginController
 
 		var emailTemplate = (await messageTemplateService.GetMessageTemplatesByNameAsync(MessageTemplateReferralMessage.SystemName, 0)).FirstOrDefault();
 		if (emailTemplate is not null)
-			model.MessageTemplateId1 = emailTemplate.Id;
+			model.ReferralMessageTemplateId = emailTemplate.Id;
 
 		var emailTemplateAddPoints = (await messageTemplateService.GetMessageTemplatesByNameAsync(MessageTemplateAddPoints.SystemName, 0)).FirstOrDefault();
 		if (emailTemplateAddPoints is not null)
-			model.MessageTemplateId2 = emailTemplateAddPoints.Id;
+			model.AddPointsMessageTemplateId = emailTemplateAddPoints.Id;
 
 		var emailTemplateRemovePoints = (await messageTemplateService.GetMessageTemplatesByNameAsync(MessageTemplateRemovePoints.SystemName, 0)).FirstOrDefault();
 		if (emailTemplateRemovePoints is not null)
-			model.MessageTemplateId3 = emailTemplateRemovePoints.Id;
+			model.RemovePointsMessageTemplateId = emailTemplateRemovePoints.Id;
 		await GetTestData();
 
 		return View(GetViewPath("Configure"), model);

@@ -109,9 +109,9 @@ public record ProductRewardsSettingsModel : BaseNopModel, ISettingsModel, ILocal
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Referral.ProductRewards.Settings.StoreUrl")]
     public string StoreUrl { get; set; }
 
-    public int MessageTemplateId1 { get; set; }
-    public int MessageTemplateId2 { get; set; }
-    public int MessageTemplateId3 { get; set; }
+    public int ReferralMessageTemplateId { get; set; }
+    public int AddPointsMessageTemplateId { get; set; }
+    public int RemovePointsMessageTemplateId { get; set; }
     public bool IsRegisted { get; set; }
 
     public IList<ProductRewardsLocalizedModel> Locales { get; set; }
