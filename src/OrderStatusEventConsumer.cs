@@ -52,15 +52,15 @@ namespace MelveVo.Plugin.Referral.ProductRewards
             if (!_productRewardsSettings.Enabled)
                 return;
 
-            var emailAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
-            if (emailAddress == null || string.IsNullOrWhiteSpace(emailAddress.Email))
+            var billingAddress = await _addressService.GetAddressByIdAsync(order.BillingAddressId);
+            if (billingAddress == null || string.IsNullOrWhiteSpace(billingAddress.Email))
                 return;
 
             //no points to award
             if (_productRewardsSettings.Points <= 0)
                 return;
 
-            var email = emailAddress.Email?.Trim();
+            var email = billingAddress.Email?.Trim();
 
             var productRewards =
                 await _productRewardsService.GetAllProductRewardsAsync(
@@ -88,9 +88,9 @@ namespace MelveVo.Plugin.Referral.ProductRewards
                 {
                     if (_productRewardsSettings.ReferringRequiredPurchase)
                     {
-                        var ro = await _orderService.SearchOrdersAsync(storeId: originalProductReward.StoreId,
+                        var completedOrders = await _orderService.SearchOrdersAsync(storeId: originalProductReward.StoreId,
                             customerId: originalProductReward.CustomerId, productId: originalProductReward.ProductId, orderStatusIds: new List<int> { (int)OrderStatus.Complete });
-                        if (ro == null || !ro.Any())
+                        if (completedOrders == null || !completedOrders.Any())
                         {
                             originalProductReward.ProductRewardStatus = ProductRewardStatus.Cancelled;
                             originalProductReward.OrderId = order.Id;
