@@ -41,7 +41,7 @@ public class ProductRewardsSettingsController : BasePluginController
 	private readonly IStaticCacheManager cacheManager;
 	private readonly INopFileProvider fileProvider;
 	private readonly TestDataPlugin _testDataPlugin;
-	private bool _debugProperty;
+	private bool _showDebugInfo;
 	private readonly ZENDATRALogger _zendaTraLogger;
 
 	public ProductRewardsSettingsController(ISettingService settingService, IStoreService storeService, IDiscountService discountService, ILanguageService languageService, ILocalizationService localizationService, INotificationService notificationService, IMessageTemplateService messageTemplateService, IPermissionService permissionService, IWorkContext workContext, IStoreContext storeContext, IStaticCacheManager cacheManager, INopFileProvider fileProvider)
@@ -60,8 +60,8 @@ public class ProductRewardsSettingsController : BasePluginController
 		this.fileProvider = fileProvider;
 		this._testDataPlugin = new TestDataPlugin();
 		var pluginSettings = settingService.LoadSetting<ProductRewardsSettings>();
-		_debugProperty = pluginSettings.showDebugInfo;
-		_zendaTraLogger = new ZENDATRALogger(_debugProperty);
+		_showDebugInfo = pluginSettings.showDebugInfo;
+		_zendaTraLogger = new ZENDATRALogger(_showDebugInfo);
 	}
 
 	public async Task<IActionResult> Configure()
@@ -135,7 +135,7 @@ public class ProductRewardsSettingsController : BasePluginController
 
 	private Task LogDebugAsync(string message)
 	{
-		if (!_debugProperty)
+		if (!_showDebugInfo)
 			return Task.CompletedTask;
 		return _zendaTraLogger.LogMessageAsync(message);
 	}
@@ -158,10 +158,10 @@ public class ProductRewardsSettingsController : BasePluginController
 	private async Task<IList<string>> GetWidgetZonesAsync()
 	{
 		IList<string> list = new List<string>();
-		string text = fileProvider.MapPath("~/App_Data/ZENDATRADataWidgetZone.txt");
+		string filePath = fileProvider.MapPath("~/App_Data/ZENDATRADataWidgetZone.txt");
 		try
 		{
-			using var xmlTextReader = new System.Xml.XmlTextReader(text);
+			using var xmlTextReader = new System.Xml.XmlTextReader(filePath);
 			xmlTextReader.DtdProcessing = System.Xml.DtdProcessing.Ignore;
 			xmlTextReader.XmlResolver = null;
 			while (xmlTextReader.Read())
@@ -179,9 +179,9 @@ public class ProductRewardsSettingsController : BasePluginController
 		}
 		catch (Exception exc)
 		{
-			var obj = EngineContext.Current.Resolve<ILogger>();
-			if (obj != null)
-				await obj.ErrorAsync(exc.Message, exc);
+			var logger = EngineContext.Current.Resolve<ILogger>();
+			if (logger != null)
+				await logger.ErrorAsync(exc.Message, exc);
 		}
 
 		return list;
@@ -251,9 +251,9 @@ public class ProductRewardsSettingsController : BasePluginController
 		await cacheManager.ClearAsync();
 		await _testDataPlugin.RefreshRegisterAsync();
 
-		var strCountdown = await localizationService.GetResourceAsync("Admin.Configuration.Success");
+		var successMessage = await localizationService.GetResourceAsync("Admin.Configuration.Success");
 
-		ShowSuccessNotification(strCountdown);
+		ShowSuccessNotification(successMessage);
 
 		return await Configure();
 	}
