@@ -176,8 +176,8 @@ public class ProductRewardsAdminController : BaseAdminController
                 Product product = await _productService.GetProductByIdAsync(id);
                 if (product is not null)
                 {
-                    IList<ParticularProduct> pps = await _productRewardsService.GetAllParticularProductsAsync(0, int.MaxValue - 1, product.Id, 0);
-                    if (!pps.Any<ParticularProduct>())
+                    IList<ParticularProduct> particularProducts = await _productRewardsService.GetAllParticularProductsAsync(0, int.MaxValue - 1, product.Id, 0);
+                    if (!particularProducts.Any())
                     {
                         await _productRewardsService.InsertParticularProductAsync(new ParticularProduct()
                         {
