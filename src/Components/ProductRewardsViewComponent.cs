@@ -81,7 +81,7 @@ public class ProductRewardsViewComponent : NopViewComponent
     /// <summary>
     /// Generate cookie for PopUpPage
     /// </summary>
-    private void GenerateCookieAsync()
+    private void GenerateCookie()
     {
         CookieOptions cookie = new CookieOptions();
         cookie.HttpOnly = true;
@@ -162,7 +162,7 @@ public class ProductRewardsViewComponent : NopViewComponent
         if (!string.IsNullOrEmpty(_httpContextAccessor.HttpContext.Request.Cookies[cookieMessageForPopUpPage]))
             return Content(string.Empty);
 
-        GenerateCookieAsync();
+        GenerateCookie();
 
         var themesPath = await ResolveViewPathHelper.GetThemesPathAsync("RewardsPopUpPage");
 
