@@ -166,7 +166,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Controllers
             var store = await _storeContext.GetCurrentStoreAsync();
 
             var storeId = store.Id;
-            var _workingLanguage = await _workContext.GetWorkingLanguageAsync();
+            var workingLanguage = await _workContext.GetWorkingLanguageAsync();
 
             //ReferralProgramPluginSetting
             if (_productRewardsSettings.EnableForParticularProducts &&
@@ -189,7 +189,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Controllers
 
                 //ReferralProgramPluginSetting
                 MessageTopOfThePage = await _localizationService.GetLocalizedSettingAsync(_productRewardsSettings,
-                    x => x.MessageForEmailAFriendPage, _workingLanguage.Id, storeId),
+                    x => x.MessageForEmailAFriendPage, workingLanguage.Id, storeId),
             };
 
             return View(
@@ -213,7 +213,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Controllers
 
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();
-            var _workingLanguage = await _workContext.GetWorkingLanguageAsync();
+            var workingLanguage = await _workContext.GetWorkingLanguageAsync();
 
             var isGuest = await _customerService.IsGuestAsync(customer);
             if (isGuest && !_catalogSettings.AllowAnonymousUsersToEmailAFriend)
@@ -289,7 +289,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Controllers
                     if (!_productRewardsSettings.Enabled)
                         await _workflowMessageService.SendProductEmailAFriendMessageAsync(
                             customer: customer,
-                            languageId: _workingLanguage.Id,
+                            languageId: workingLanguage.Id,
                             product: product,
                             customerEmail: model.YourEmailAddress,
                             friendsEmail: friend,
@@ -312,7 +312,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Controllers
                         await _workflowMessageService
                             .SendProductEmailAReferralMessageAsync(
                             productReward,
-                            languageId: _workingLanguage.Id,
+                            languageId: workingLanguage.Id,
                             customerEmail: model.YourEmailAddress,
                             personalMessage: _htmlFormatter
                                 .FormatText(model.PersonalMessage,false,true,false,false,false,false));
