@@ -30,11 +30,11 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Services
             tokens.Add(new Token("Product.Points", productReward.Points.ToString()));
 
 
-            var res = settingService.LoadSetting<ProductRewardsSettings>(productReward.StoreId);
+            var productRewardsSettings = settingService.LoadSetting<ProductRewardsSettings>(productReward.StoreId);
             var couponCode = "";
-            if (res.DiscountID != 0)
+            if (productRewardsSettings.DiscountID != 0)
             {
-                var discount = await discountService.GetDiscountByIdAsync(res.DiscountID);
+                var discount = await discountService.GetDiscountByIdAsync(productRewardsSettings.DiscountID);
                 if (discount != null && discount.RequiresCouponCode && !string.IsNullOrWhiteSpace(discount.CouponCode))
                 {
                     couponCode = discount.CouponCode;
