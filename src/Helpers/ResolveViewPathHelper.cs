@@ -21,19 +21,19 @@ namespace MelveVo.Plugin.Referral.ProductRewards.Helpers
             }
 
             string currentThemeName = await EngineContext.Current.Resolve<IThemeContext>().GetWorkingThemeNameAsync();
-            var _staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
-            var cacheKey = _staticCacheManager.PrepareKeyForDefaultCache(Infrastructure.Cache.ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
-            return await _staticCacheManager.GetAsync(cacheKey, () =>
+            var staticCacheManager = EngineContext.Current.Resolve<IStaticCacheManager>();
+            var cacheKey = staticCacheManager.PrepareKeyForDefaultCache(Infrastructure.Cache.ModelCacheEventConsumer.THEMES_PATH_CacheKey, currentThemeName, file);
+            return await staticCacheManager.GetAsync(cacheKey, () =>
             {
-                var _fileProvider = EngineContext.Current.Resolve<Nop.Core.Infrastructure.INopFileProvider>();
+                var fileProvider = EngineContext.Current.Resolve<INopFileProvider>();
                 string path = "~/Themes/" + currentThemeName + @"/PluginViews/" + file;
-                if (!_fileProvider.FileExists(_fileProvider.MapPath(path)))
+                if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                 {
                     path = "~/Plugins/" + file;
-                    if (!_fileProvider.FileExists(_fileProvider.MapPath(path)))
+                    if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                     {
                         path = Logger.PluginLog.Folder + @"/Themes/" + currentThemeName + @"/PluginViews/" +file;
-                        if (!_fileProvider.FileExists(_fileProvider.MapPath(path)))
+                        if (!fileProvider.FileExists(fileProvider.MapPath(path)))
                         {
                             path = Logger.PluginLog.Folder + @"/PluginViews/" + file;
                         }
