@@ -37,16 +37,16 @@ namespace MelveVo.Plugin.Referral.ProductRewards
             if (pluginDescriptor == null || !pluginDescriptor.Installed)
                 return;
 
-            var model = "";
-            var productId = 0;
+            var entityName = "";
+            var entityId = 0;
 
             if (eventMessage.TabStripName.Equals("product-edit"))
             {
                 var productModel = eventMessage.Helper.ViewData.Model as ProductModel;
                 if (productModel != null)
                 {
-                    model = "product";
-                    productId = productModel.Id;
+                    entityName = "product";
+                    entityId = productModel.Id;
                 }
             }
 
@@ -55,19 +55,19 @@ namespace MelveVo.Plugin.Referral.ProductRewards
                 var customerModel = eventMessage.Helper.ViewData.Model as CustomerModel;
                 if (customerModel != null)
                 {
-                    model = "customer";
-                    productId = customerModel.Id;
+                    entityName = "customer";
+                    entityId = customerModel.Id;
                 }
             }
 
             var hashTabName = eventMessage.TabStripName.Replace("-", "_");
-            if (productId == 0)
+            if (entityId == 0)
                 return;
 
             var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
             var resourceText = HttpUtility.JavaScriptStringEncode(localizationService.GetResource("Plugins.MelveVo.ProductRewards.Title"));
 
-            var url = $"/Admin/ProductRewards/RelatedFor{model}/?{model}Id={productId}";
+            var url = $"/Admin/ProductRewards/RelatedFor{entityName}/?{entityName}Id={entityId}";
 
             var hash = $"#{hashTabName}-rewards";
 

@@ -14,8 +14,8 @@ namespace MelveVo.Plugin.Referral.ProductRewards
         public void Execute()
         {
             //only installed
-            var productreviewsPlugin = EngineContext.Current.Resolve<IPluginFinder>().GetPluginDescriptorBySystemName(PluginLog.SystemName, LoadPluginsMode.InstalledOnly);
-            if (productreviewsPlugin == null || !productreviewsPlugin.Installed)
+            var productRewardsPlugin = EngineContext.Current.Resolve<IPluginFinder>().GetPluginDescriptorBySystemName(PluginLog.SystemName, LoadPluginsMode.InstalledOnly);
+            if (productRewardsPlugin == null || !productRewardsPlugin.Installed)
                 return;
 
             var settingService = EngineContext.Current.Resolve<ISettingService>();
@@ -31,15 +31,15 @@ namespace MelveVo.Plugin.Referral.ProductRewards
                 productRewardsObjectContext.UpdateInstallationScript(productRewardsSettings.Version);
 
                 //delete old task
-                var shceduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
+                var scheduleTaskService = EngineContext.Current.Resolve<IScheduleTaskService>();
 
-                var task = shceduleTaskService.GetTaskByType("MelveVo.Plugin.Referral.ProductRewards.Tasks.ProductRewardsTaskService, MelveVo.Plugin.Referral.ProductRewards");
+                var task = scheduleTaskService.GetTaskByType("MelveVo.Plugin.Referral.ProductRewards.Tasks.ProductRewardsTaskService, MelveVo.Plugin.Referral.ProductRewards");
                 if (task != null)
-                    shceduleTaskService.DeleteTask(task);
+                    scheduleTaskService.DeleteTask(task);
                     
                 //insert task
                 //product rewards
-                task = shceduleTaskService.GetTaskByType("MelveVo.Plugin.Referral.ProductRewards.Tasks.VoidProductRewardItemService, MelveVo.Plugin.Referral.ProductRewards");
+                task = scheduleTaskService.GetTaskByType("MelveVo.Plugin.Referral.ProductRewards.Tasks.VoidProductRewardItemService, MelveVo.Plugin.Referral.ProductRewards");
                 if (task == null)
                 {
                     task = new ScheduleTask
@@ -50,7 +50,7 @@ namespace MelveVo.Plugin.Referral.ProductRewards
                         Enabled = true,
                         StopOnError = false,
                     };
-                    shceduleTaskService.InsertTask(task);
+                    scheduleTaskService.InsertTask(task);
                 }
 
                 settingService.SaveSetting(productRewardsSettings);
