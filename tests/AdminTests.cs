@@ -24,7 +24,7 @@ using static ProductRewards.Tests.HostFixture;
 
 namespace ProductRewards.Tests;
 
-/// <summary>Jobs 6-11: the admin pages and their grids</summary>
+/// <summary>The admin pages and their grids</summary>
 [Collection("host")]
 public class AdminTests(HostFixture fixture)
 {

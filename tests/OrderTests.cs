@@ -12,7 +12,7 @@ using static ProductRewards.Tests.HostFixture;
 
 namespace ProductRewards.Tests;
 
-/// <summary>Jobs 16-18: the order events and the schedule task that move the referrals and their points</summary>
+/// <summary>The order events and the schedule task that move the referrals and their points</summary>
 [Collection("host")]
 public class OrderTests(HostFixture fixture)
 {

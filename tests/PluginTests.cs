@@ -26,7 +26,7 @@ using static ProductRewards.Tests.HostFixture;
 
 namespace ProductRewards.Tests;
 
-/// <summary>Jobs 1-5, 19 and 20: what the host calls on the plug-in class and its consumers</summary>
+/// <summary>What the host calls on the plug-in class and its consumers</summary>
 [Collection("host")]
 public class PluginTests(HostFixture fixture)
 {

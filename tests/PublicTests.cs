@@ -14,7 +14,7 @@ using static ProductRewards.Tests.HostFixture;
 
 namespace ProductRewards.Tests;
 
-/// <summary>Jobs 12-15: the shopper's pages and the public widgets</summary>
+/// <summary>The shopper's pages and the public widgets</summary>
 [Collection("host")]
 public class PublicTests(HostFixture fixture)
 {
